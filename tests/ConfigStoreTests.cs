@@ -205,6 +205,7 @@ namespace Settings.Tests
         public void ConfigurationBuilder_UsesOnlyTheChosenSourcesWithoutExpansion()
         {
             SetVariable("Order.JsonKey", "environment");
+            SetVariable("SETTINGS_TEST_FOLDER", "/srv/app");
             NewStore("{\"Order\":{\"JsonKey\":\"%SETTINGS_TEST_FOLDER%\"}}");
 
             var jsonOnly = new ConfigurationBuilder<ISample>().UseJsonFile(JsonFile).Build();
