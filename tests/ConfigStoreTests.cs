@@ -128,12 +128,23 @@ namespace Settings.Tests
             NewStore().Build<ITimeouts>().WebRequestTimeoutMs = 700;
 
             Assert.Equal(700, (int)JObject.Parse(File.ReadAllText(JsonFile))["Timeouts"]["WebRequestTimeoutMs"]);
-            var timeouts = new ConfigStore(null, JsonFile).Build<ITimeouts>();
+            var store = new ConfigStore(null, JsonFile);
+            var timeouts = store.Build<ITimeouts>();
             Assert.Equal(700, timeouts.WebRequestTimeoutMs);
 
             SetVariable("Timeouts.WebRequestTimeoutMs", "900");
             timeouts.WebRequestTimeoutMs = 800;
             Assert.Equal(900, timeouts.WebRequestTimeoutMs);
+
+            // A second interface from the same store read the file before the first one saves;
+            // its own save keeps that value.
+            var folders = store.Build<IBaseFolders>();
+            Assert.NotNull(folders.DataFolder);
+            timeouts.WebRequestTimeoutMs = 600;
+            folders.DataFolder = "data";
+            var json = JObject.Parse(File.ReadAllText(JsonFile));
+            Assert.Equal(600, (int)json["Timeouts"]["WebRequestTimeoutMs"]);
+            Assert.Equal("data", (string)json["Folders"]["DataFolder"]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using Lleap.Common.ConfigsStore.Core;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -18,6 +19,9 @@ namespace Lleap.Common.Configs
         public string FilePath { get; private set; }
 
         private Action<string> _logger = null;
+
+        // One generated interface per key, so repeated key access does not emit new assemblies.
+        private static readonly ConcurrentDictionary<string, Type> _keyTypes = new ConcurrentDictionary<string, Type>();
 
         public ConfigStore(Action<string> logger = null, string file = null)
         {
@@ -77,9 +81,8 @@ namespace Lleap.Common.Configs
             var memberMap = new Dictionary<string, string>() {
                 { key,  typeof(string).FullName}
             };
-            // Each call emits a new dynamic assembly, which stays loaded, so repeated key access
-            // builds up types.
-            var runtimeType = InterfaceBuilder.CreateDynamicInterface(memberMap);
+            // The dynamic assembly stays loaded, so the type is emitted once per key and reused.
+            var runtimeType = _keyTypes.GetOrAdd(key, k => InterfaceBuilder.CreateDynamicInterface(memberMap));
             var instance = BuildDynamicType(runtimeType);
             return runtimeType.GetProperty(key).GetValue(instance, null)?.ToString();
         }
@@ -89,7 +92,7 @@ namespace Lleap.Common.Configs
             var memberMap = new Dictionary<string, string>() {
                 { key,  typeof(string).FullName}
             };
-            var runtimeType = InterfaceBuilder.CreateDynamicInterface(memberMap);
+            var runtimeType = _keyTypes.GetOrAdd(key, k => InterfaceBuilder.CreateDynamicInterface(memberMap));
             var instance = BuildDynamicType(runtimeType);
             runtimeType.GetProperty(key).SetValue(instance, value, null);
         }

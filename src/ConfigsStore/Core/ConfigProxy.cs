@@ -261,6 +261,8 @@ namespace Lleap.Common.ConfigsStore.Core
 
 			if (jsonPath != null)
 			{
+				// The file is read again, so values saved by other builders since the last load stay.
+				jsonObject = null;
 				LoadJsonIfNeeded();
 
 				string lastKey;
@@ -280,8 +282,8 @@ namespace Lleap.Common.ConfigsStore.Core
 
 		private void LoadJsonIfNeeded()
 		{
-			// The file is read once and cached; later changes to the file by other processes are
-			// not seen by this builder.
+			// Reads use the file as last loaded; later changes to it by other builders or processes
+			// are seen only after this builder's next set.
 			if (jsonObject == null)
 			{
 				if (File.Exists(jsonPath))
