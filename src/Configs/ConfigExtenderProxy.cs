@@ -47,7 +47,7 @@ namespace Lleap.Common.Configs
 			catch (Exception e)
 			{
 				Console.WriteLine("Exception: " + e);
-				return e is System.Reflection.TargetInvocationException && e.InnerException != null ? new ReturnMessage(e.InnerException, msg as IMethodCallMessage) : new ReturnMessage(e, msg as IMethodCallMessage);
+				return e is System.Reflection.TargetInvocationException && e.InnerException != null ? new ReturnMessage(e.InnerException, methodCall) : new ReturnMessage(e, methodCall);
 			}
 		}
 	}

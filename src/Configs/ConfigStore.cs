@@ -99,7 +99,7 @@ namespace Lleap.Common.Configs
         internal object BuildDynamicType(Type type)
         {
             // Build is generic, so reflection is needed to call it with a runtime-created type.
-            var method = (this.GetType().GetMethod("Build", BindingFlags.Public | BindingFlags.Instance));
+            var method = this.GetType().GetMethod("Build", BindingFlags.Public | BindingFlags.Instance);
             method = method.MakeGenericMethod(new Type[] { type });
             return method.Invoke(this, null);
         }

@@ -70,7 +70,7 @@ namespace Lleap.Common.ConfigsStore.Core
 				Console.WriteLine("Exception: " + e);
 				// Exceptions thrown through reflection are unwrapped so the caller sees the inner
 				// exception, not TargetInvocationException.
-				return e is TargetInvocationException && e.InnerException != null ? new ReturnMessage(e.InnerException, msg as IMethodCallMessage) : new ReturnMessage(e, msg as IMethodCallMessage);
+				return e is TargetInvocationException && e.InnerException != null ? new ReturnMessage(e.InnerException, methodCall) : new ReturnMessage(e, methodCall);
 			}
 		}
 	}
