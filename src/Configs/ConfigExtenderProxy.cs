@@ -30,7 +30,6 @@ namespace Lleap.Common.Configs
 		public override IMessage Invoke(IMessage msg)
 		{
 			var methodCall = msg as IMethodCallMessage;
-			var method = methodCall.MethodBase;
 			try
 			{
 				// Every call goes to the inner proxy, and its result is post-processed here.

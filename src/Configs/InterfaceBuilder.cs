@@ -18,8 +18,7 @@ namespace Lleap.Common.Configs
             {
                 CreateProperty(tb, kv.Key, Type.GetType(kv.Value));
             }
-            var objectType = tb.CreateType();
-            return objectType;
+            return tb.CreateType();
         }
 
         private static TypeBuilder GetTypeBuilder()
@@ -51,8 +50,6 @@ namespace Lleap.Common.Configs
                 MethodAttributes.Virtual |
                 MethodAttributes.Abstract,
                 propertyType, Type.EmptyTypes);
-            // An abstract interface method has no body, so this generator is never filled in.
-            ILGenerator getterILGenerator = getterBuilder.GetILGenerator();
 
             MethodBuilder setterBuilder = tb.DefineMethod("set_"+ propertyName, MethodAttributes.Public |
                 MethodAttributes.SpecialName |

@@ -168,8 +168,7 @@ namespace Lleap.Common.ConfigsStore.Core
 					// "Timeouts.X=500" yields "500". Only the first match counts.
 					if (arg.StartsWith(name + "="))
 					{
-						var result = ConvertFromString(valueType, arg.Substring(arg.IndexOf("=") + 1));
-						return result;
+						return ConvertFromString(valueType, arg.Substring(arg.IndexOf("=") + 1));
 					}
 				}
 			}
@@ -271,8 +270,7 @@ namespace Lleap.Common.ConfigsStore.Core
 				{
 					// Only the JSON file is written; a command line, environment or app config
 					// value with the same key still wins on the next read.
-					var v = new JValue(inArgs[0]);
-					owner[lastKey] = v;
+					owner[lastKey] = new JValue(inArgs[0]);
 				}
 
 				// The whole document is rewritten on every set, including values loaded earlier.
